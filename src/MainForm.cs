@@ -221,7 +221,7 @@ namespace SyneVo
                 string[] all = txtLog.Lines;
                 string[] keep = new string[1500];
                 Array.Copy(all, all.Length - 1500, keep, 0, 1500);
-                txtLog.Lines = keep;
+                txtLog.Text = string.Join(Environment.NewLine, keep);
             }
             txtLog.SelectionStart = txtLog.TextLength;
             txtLog.ScrollToCaret();
