@@ -306,7 +306,7 @@ namespace SyneVo
                 };
                 miner.Exited += delegate(object s, EventArgs ev)
                 {
-                    OnMinerExited();
+                    OnMinerExited(s as Process);
                 };
                 miner.Start();
                 // Async reads must begin after Start. Both streams are drained so the child cannot
@@ -335,7 +335,7 @@ namespace SyneVo
             }
         }
 
-        private void OnMinerExited()
+        private void OnMinerExited(Process exited)
         {
             // BeginInvoke needs a live window handle; Exited can fire during or after closing.
             if (IsDisposed || !IsHandleCreated) return;
@@ -343,12 +343,14 @@ namespace SyneVo
             {
                 this.BeginInvoke(new Action(delegate
                 {
+                    // A late callback from a miner that StopMiner already took leaves the form,
+                    // and any miner started since, alone.
+                    if (miner != exited) return;
                     btnStart.Enabled = true;
                     btnStop.Enabled = false;
                     state = RunState.Stopped;
                     RenderStatus();
-                    // Takes the process and clears the field in one step on the UI thread. If
-                    // StopMiner already did this, p is null and nothing is disposed twice.
+                    // Takes the process and clears the field in one step on the UI thread.
                     Process p = miner;
                     miner = null;
                     if (p != null)
@@ -365,8 +367,8 @@ namespace SyneVo
 
         private void StopMiner()
         {
-            // The field is cleared before Kill, so the Exited callback that Kill triggers finds
-            // null and leaves disposal to this method.
+            // The field is cleared before Kill, so the Exited callback that Kill triggers no
+            // longer finds its process there and leaves disposal to this method.
             Process p = miner;
             miner = null;
             if (p != null)
