@@ -418,14 +418,14 @@ namespace SyneVo
                 psi.RedirectStandardError = true;
                 using (Process p = Process.Start(psi))
                 {
-                    string o1 = p.StandardOutput.ReadToEnd();
-                    string o2 = p.StandardError.ReadToEnd();
+                    string stdout = p.StandardOutput.ReadToEnd();
+                    string stderr = p.StandardError.ReadToEnd();
                     // The output has already been read to the end, so this wait is usually short;
                     // the 8000 ms limit only bounds a process that lingers after closing its
                     // output.
                     p.WaitForExit(8000);
-                    if (o1.Length > 0) AppendLog(o1.TrimEnd());
-                    if (o2.Length > 0) AppendLog(o2.TrimEnd());
+                    if (stdout.Length > 0) AppendLog(stdout.TrimEnd());
+                    if (stderr.Length > 0) AppendLog(stderr.TrimEnd());
                 }
             }
             catch (Exception ex)
@@ -593,12 +593,12 @@ namespace SyneVo
                 psi.RedirectStandardError = true;
                 using (Process p = Process.Start(psi))
                 {
-                    string o1 = p.StandardOutput.ReadToEnd();
-                    string o2 = p.StandardError.ReadToEnd();
+                    string stdout = p.StandardOutput.ReadToEnd();
+                    string stderr = p.StandardError.ReadToEnd();
                     p.WaitForExit(8000);
                     sb.AppendLine("exit=" + p.ExitCode);
-                    sb.AppendLine("stdout=" + o1.Trim());
-                    sb.AppendLine("stderr=" + o2.Trim());
+                    sb.AppendLine("stdout=" + stdout.Trim());
+                    sb.AppendLine("stderr=" + stderr.Trim());
                 }
             }
             catch (Exception ex)
