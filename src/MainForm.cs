@@ -611,7 +611,7 @@ namespace SyneVo
         /// <summary>
         /// Idle only before the first start; after any stop or exit the state stays Stopped.
         /// </summary>
-        private enum RunState : int
+        private enum RunState
         {
             Idle = 0,
             Running = 1,
